@@ -18,9 +18,8 @@ static class Program
     [STAThread]
     static void Main()
     {
-        // Numeric values let this compile on .NET 4.5; if the runtime rejects the combined value,
-        // the fallback enables TLS 1.2 only, and failures are ignored.
-        try { ServicePointManager.SecurityProtocol |= (SecurityProtocolType)(3072 | 12288); }
+        // If the runtime rejects TLS 1.3, the fallback enables TLS 1.2 only, and failures are ignored.
+        try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
         catch { try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; }
         catch { } }
         // Closing the launcher window ends the application.
